@@ -196,6 +196,7 @@ namespace Talravan.Net.Sockets
                 socketclient.OnReceived += new SocketClient.EventOnReceived(CallOnReceived);
                 socketclient.OnSend += new SocketClient.EventOnSend(CallOnSend);
                 socketclient.ParentServer = this;
+                socketclient.LimitReceiveSpeed = LimitReceiveSpeed;
                 CallOnAccepted(socketclient);
             }
             catch (Exception ex)
@@ -305,6 +306,7 @@ namespace Talravan.Net.Sockets
                     socketclient.OnReceived += new SocketClient.EventOnReceived(CallOnReceived);
                     socketclient.OnSend += new SocketClient.EventOnSend(CallOnSend);
                     socketclient.ParentServer = this;
+                    socketclient.LimitReceiveSpeed = LimitReceiveSpeed;
                     CallOnAccepted(socketclient);
                 }
                 catch (Exception ex)

@@ -471,8 +471,8 @@ namespace Talravan.DBUtility
                             if (objValue == null) continue;
                     }
 
-                    IDbDataParameter parm = Helper.GetParameter("@" + props[i].Name, objValue == null ? "" : objValue, PropertyTypeToDbType(props[i].PropertyType));
-                    parms.Add(parm);
+                    IDbDataParameter columnparm = Helper.GetParameter("@" + props[i].Name, objValue == null ? "" : objValue, PropertyTypeToDbType(props[i].PropertyType));
+                    parms.Add(columnparm);
 
                     updateColumns = updateColumns + RowLeft + props[i].Name + RowRight + "=@" + props[i].Name;
 
@@ -530,8 +530,8 @@ namespace Talravan.DBUtility
                 result.Append(where[i].JoinFront);
                 if (where[i].Pram == null)
                 {
-                    result.Append(where[i].Column + where[i].Operate + "@where" + where[i].Column);
-                    parm.Add(Helper.GetParameter("@where" + where[i].Column, where[i].Value, DbType.String));
+                    result.Append(where[i].Column + where[i].Operate + "@where" + i + where[i].Column);
+                    parm.Add(Helper.GetParameter("@where" + i + where[i].Column, where[i].Value, DbType.String));
                 }
                 else
                 {
@@ -539,8 +539,8 @@ namespace Talravan.DBUtility
                     parm.Add(where[i].Pram);
                 }
 
-                if (i + 1 < where.Count) result.Append(where[i].Join);
                 result.Append(where[i].JoinAfter);
+                if (i + 1 < where.Count) result.Append(where[i].Join);
             }
 
             return result.ToString();

@@ -64,7 +64,7 @@ namespace Talravan.Structure
         /// <param name="o">元素</param>
         public void Push(object o)
         {
-            nodes.Insert(0,o,o);
+            nodes.Insert(0,new object(),o);
             
         }
     }

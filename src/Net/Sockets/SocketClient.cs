@@ -286,7 +286,10 @@ namespace Talravan.Net.Sockets
                     {
                         mydata[i] = cp.socketclient._Data[i];
                     }
-                    CallOnReceived(new SocketReceiveEventArgs(mydata));
+                    if (DataPackage.IsPackage(mydata))
+                        ReceivedData(mydata);
+                    else
+                        CallOnReceived(new SocketReceiveEventArgs(mydata));
                     if (cp != null && cp.socketclient._socket != null)
                     {
                         SocketClientReceiveCallBackParm cp2 = new SocketClientReceiveCallBackParm();
@@ -375,6 +378,15 @@ namespace Talravan.Net.Sockets
             {
                 CallOnError(e);
             }
+        }
+
+        /// <summary>
+        /// 通过网络发送文本(UTF-8)
+        /// </summary>
+        /// <param name="text">发送的文本</param>
+        public virtual void Send(string text)
+        {
+            SendByte(System.Text.Encoding.UTF8.GetBytes(text));
         }
 
         /// <summary>
@@ -490,6 +502,26 @@ namespace Talravan.Net.Sockets
             get
             {
                 return _Data;
+            }
+        }
+        /// <summary>
+        /// 接收到的文本(UTF-8)
+        /// </summary>
+        public string ReceiveText
+        {
+            get
+            {
+                return _Data == null ? null : System.Text.Encoding.UTF8.GetString(_Data);
+            }
+        }
+        /// <summary>
+        /// 发送的文本(UTF-8)
+        /// </summary>
+        public string SendText
+        {
+            get
+            {
+                return ReceiveText;
             }
         }
     }
