@@ -53,8 +53,7 @@ namespace Talravan.Tests
             List<SocketClient> accepted = new List<SocketClient>();
             string received = null, sent = null, answer = null;
             bool closed = false;
-            SocketServer server = new SocketServer(new IPEndPoint(IPAddress.Loopback, 19501));
-            server.OnAccepted += delegate(object send) { lock (accepted) accepted.Add((SocketClient)send); };
+            SocketServer server = StartServer(19501, accepted);
             server.OnReceived += delegate(object send, SocketReceiveEventArgs e)
             {
                 received = e.ReceiveText;
@@ -62,7 +61,6 @@ namespace Talravan.Tests
             };
             server.OnSend += delegate(object send, SocketReceiveEventArgs e) { sent = e.SendText; };
             server.OnConnClose += delegate(object send) { closed = true; };
-            server.Start();
             Assert.Throws<Exception>(() => server.Start());
 
             SocketClient client = Connect(19501);
@@ -88,9 +86,8 @@ namespace Talravan.Tests
         public void PackagedDataArrivesInOneReceive()
         {
             List<byte[]> received = new List<byte[]>();
-            SocketServer server = new SocketServer(new IPEndPoint(IPAddress.Loopback, 19502));
+            SocketServer server = StartServer(19502, new List<SocketClient>());
             server.OnReceived += delegate(object send, SocketReceiveEventArgs e) { lock (received) received.Add(e.Data); };
-            server.Start();
             SocketClient client = Connect(19502);
 
             byte[] data = new byte[2500];
