@@ -121,6 +121,9 @@ namespace Talravan.Tests
             Assert.Contains("getElementById(\"talravan_backwalltip\")", show);
             Assert.Contains("bw.style.display='block'", show);
             Assert.Contains("bwtt.innerHTML=\"hello\"", show);
+            string quoted = tip.SetText("say \"hi\" <b>");
+            Assert.DoesNotContain("\"hi\"", quoted);
+            Assert.DoesNotContain("<b>", quoted);
             Assert.Contains("bw.style.display='none'", tip.Hide());
         }
 

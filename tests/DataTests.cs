@@ -26,6 +26,19 @@ namespace Talravan.Tests
     {
     }
 
+    public class Tag
+    {
+        private string _Name;
+        private long _ID;
+
+        public string Name { get { return _Name; } set { _Name = value; } }
+        public long ID { get { return _ID; } set { _ID = value; } }
+    }
+
+    public class TagDao : BaseDao<Tag>
+    {
+    }
+
     public class DataTests
     {
         private const string CreateTable = "create table Person (ID integer primary key autoincrement, Name text, Score real, Born datetime)";
@@ -80,6 +93,14 @@ namespace Talravan.Tests
             Assert.True(dao.Exists(1L));
             Assert.False(dao.Exists(9L));
             Assert.Null(dao.Get(9L));
+
+            _Helper.ExecuteNonQuery(CommandType.Text, "create table Tag (Name text, ID integer primary key autoincrement)");
+            TagDao tags = new TagDao();
+            tags.Helper = _Helper;
+            Tag tag = new Tag();
+            tag.Name = "key last";
+            Assert.True(tags.Add(tag));
+            Assert.Equal("key last", tags.Get(1L).Name);
             Assert.Empty(_Errors);
         }
 
@@ -109,6 +130,7 @@ namespace Talravan.Tests
                 Assert.Equal(3L, _Helper.ExecuteScalar(tran, CommandType.Text, "select count(*) from Person"));
                 tran.Rollback();
             }
+            _Helper.ExecuteNonQuery("Data Source=" + Path.Combine(Path.GetTempPath(), "talravan-" + Guid.NewGuid() + ".db"), CommandType.Text, "create table Other (x)");
             Assert.Equal(2L, _Helper.ExecuteScalar(CommandType.Text, "select count(*) from Person"));
             Assert.Empty(_Errors);
         }
@@ -202,6 +224,9 @@ namespace Talravan.Tests
             Assert.Equal("x", stored.Name);
             Assert.Equal(1.0, stored.Score);
             Assert.Equal(new DateTime(2001, 1, 2), stored.Born);
+            p.Score = 0.5;
+            Assert.True(dao.Update(p, false));
+            Assert.Equal(0.5, dao.Get(1L).Score);
 
             dao.SkipUpdateColumns = "Name";
             p = NewPerson("z", 7);
@@ -264,6 +289,15 @@ namespace Talravan.Tests
             Assert.Equal(2, page.Count);
             Assert.Equal("d", page[0].Name);
             Assert.Equal("e", page[1].Name);
+
+            List<WhereItem> either = new List<WhereItem>();
+            either.Add(new WhereItem("Name", "a", false));
+            either.Add(new WhereItem("Score", 2, false));
+            either[1].Operate = ">";
+            page = dao.Get("", either, "ID", 2, 2, ref count);
+            Assert.Equal(4, count);
+            Assert.Equal("d", page[0].Name);
+            Assert.Equal("e", page[1].Name);
         }
 
         [Fact]
@@ -272,15 +306,20 @@ namespace Talravan.Tests
             PersonDao dao = NewDao();
             dao.TransactionStart();
             Assert.True(dao.Add(NewPerson("a", 1)));
+            Person a = dao.Get(1L);
+            Assert.Equal("a", a.Name);
+            Assert.True(dao.Save(a));
+            Assert.Equal(1, dao.ExecuteDataSet("select * from Person", null).Tables[0].Rows.Count);
             dao.Commit();
 
-            dao = NewDao();
             dao.TransactionStart();
             Assert.True(dao.Add(NewPerson("b", 2)));
             dao.RollBack();
 
             Assert.Equal(1, NewDao().GetMaxKeyId());
             Assert.Equal("a", NewDao().Get(1L).Name);
+            Assert.True(dao.Add(NewPerson("c", 3)));
+            Assert.Equal("c", NewDao().Get(2L).Name);
         }
 
         [Fact]

@@ -78,6 +78,13 @@ namespace Talravan.Tests
             client.Close();
             WaitFor(() => closed);
             Assert.Equal(0, server.Pool.Count);
+
+            lock (server.LockFlag)
+            {
+                Connect(19501).Send("sent at once");
+                Thread.Sleep(200);
+            }
+            WaitFor(() => received == "sent at once");
             server.Stop();
             Assert.Throws<Exception>(() => server.Stop());
         }
@@ -93,13 +100,27 @@ namespace Talravan.Tests
             byte[] data = new byte[2500];
             for (int i = 0; i < data.Length; i++)
                 data[i] = (byte)(i % 251);
-            client.SendByte(DataPackage.GetBytes(DataPackage.GetDataPackages(data, 1024), 1024));
+            byte[] packaged = DataPackage.GetBytes(DataPackage.GetDataPackages(data, 1024), 1024);
+            client.SendByte(packaged);
             WaitFor(() => { lock (received) return received.Count > 0; });
             Thread.Sleep(100);
             lock (received)
             {
                 Assert.Single(received);
-                Assert.Equal(data, new List<byte>(received[0]).GetRange(0, data.Length).ToArray());
+                Assert.Equal(data, received[0]);
+            }
+
+            byte[] small = Encoding.UTF8.GetBytes("small");
+            List<byte> twoInOne = new List<byte>(packaged);
+            twoInOne.AddRange(DataPackage.GetBytes(DataPackage.GetDataPackages(small, 1024), 1024));
+            client.SendByte(twoInOne.ToArray());
+            client.SendByte(packaged);
+            WaitFor(() => { lock (received) return received.Count > 3; });
+            lock (received)
+            {
+                Assert.Equal(data, received[1]);
+                Assert.Equal(small, received[2]);
+                Assert.Equal(data, received[3]);
             }
             client.Close();
             server.Stop();
@@ -117,7 +138,7 @@ namespace Talravan.Tests
                 Assert.Equal(3, packages[i].DataCount);
                 Assert.Equal(packages[0].DataGroupName, packages[i].DataGroupName);
             }
-            Assert.Equal(3 * 1024, DataPackage.GetBytes(packages, 1024).Length);
+            Assert.Equal(2 * 1024 + 52 + 2500 - 2 * 972, DataPackage.GetBytes(packages, 1024).Length);
 
             byte[] bytes = packages[1].GetBytes(1024);
             Assert.True(DataPackage.IsPackage(bytes));
@@ -138,7 +159,9 @@ namespace Talravan.Tests
             SocketServer server = StartServer(19503, accepted);
             SocketClient client = Connect(19503);
             SocketClientPool pool = new SocketClientPool();
+            client.ID = "Client-A";
             pool.Add(client);
+            Assert.Same(client, pool["Client-A"]);
             Assert.Equal(1, pool.GetSocketClients().Count);
             WaitAccepted(accepted, 1);
             client.Close();

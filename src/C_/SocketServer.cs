@@ -189,7 +189,9 @@ namespace Talravan.Net.Sockets
             SocketClient socketclient = null;
             try
             {
-                socketclient = SocketClient.CreateSocketClient(ip, 1024);
+                Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                sock.Connect(ip);
+                socketclient = new SocketClient(sock, 1024, this);
 
                 socketclient.OnClose += new SocketClient.EventOnClose(SocketClientClose);
                 socketclient.OnError += new SocketClient.EventOnErr(CallOnError);
@@ -198,6 +200,7 @@ namespace Talravan.Net.Sockets
                 socketclient.ParentServer = this;
                 socketclient.LimitReceiveSpeed = LimitReceiveSpeed;
                 CallOnAccepted(socketclient);
+                socketclient.Receive();
             }
             catch (Exception ex)
             {
@@ -296,7 +299,7 @@ namespace Talravan.Net.Sockets
             {
                 try
                 {
-                    SocketClient socketclient = new SocketClient(_Listener.AcceptSocket(), _PackageSize);
+                    SocketClient socketclient = new SocketClient(_Listener.AcceptSocket(), _PackageSize, this);
                     lock (LockFlag)
                     {
                         _Pool.Add(socketclient);
@@ -308,6 +311,7 @@ namespace Talravan.Net.Sockets
                     socketclient.ParentServer = this;
                     socketclient.LimitReceiveSpeed = LimitReceiveSpeed;
                     CallOnAccepted(socketclient);
+                    socketclient.Receive();
                 }
                 catch (Exception ex)
                 {

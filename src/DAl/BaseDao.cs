@@ -231,7 +231,7 @@ namespace Talravan.DBUtility
                     }
                 }
             }
-            sqltext.Append("(" + columns + ") values(@" + values.Replace(",", ",@") + ")");
+            sqltext.Append("(" + columns.TrimEnd(',') + ") values(@" + values.TrimEnd(',').Replace(",", ",@") + ")");
 
             int result = 0;
             if(Tran!=null)
@@ -273,7 +273,7 @@ namespace Talravan.DBUtility
 
         public virtual int GetMaxKeyId()
         {
-            object result = (Helper.ExecuteScalar(CommandType.Text, "select max(" + KeyColumn + ") from " + TableName + " "));
+            object result = ExecuteScalar("select max(" + KeyColumn + ") from " + TableName + " ", null);
             if (result == null || result == DBNull.Value) return -1;
             return Convert.ToInt32(result);
         }
@@ -386,13 +386,21 @@ namespace Talravan.DBUtility
         public void Commit()
         {
             if (Tran != null)
+            {
                 Tran.Commit();
+                Tran = null;
+                Conn.Close();
+            }
         }
 
         public void RollBack()
         {
             if (Tran != null)
+            {
                 Tran.Rollback();
+                Tran = null;
+                Conn.Close();
+            }
         }
 
         /// <summary>
@@ -460,7 +468,7 @@ namespace Talravan.DBUtility
                     {
                         if (objValue != null)
                         {
-                            if (TypeOf.IsNumber(objValue) && Convert.ToInt32(objValue) == 0)
+                            if (TypeOf.IsNumber(objValue) && Convert.ToDouble(objValue) == 0)
                                     continue;
                             else if (TypeOf.IsDateTime(objValue) && Convert.ToDateTime(objValue) == default(DateTime))
                                     continue;
@@ -618,12 +626,18 @@ namespace Talravan.DBUtility
 
         public virtual DataSet ExecProcedureDataSet(string procedureName, IList<IDbDataParameter> parms)
         {
-            return Helper.ExecuteDataSet(CommandType.StoredProcedure, procedureName, Helper.IListToParam(parms));
+            if(Tran!=null)
+                return Helper.ExecuteDataSet(Tran, CommandType.StoredProcedure, procedureName, Helper.IListToParam(parms));
+            else
+                return Helper.ExecuteDataSet(CommandType.StoredProcedure, procedureName, Helper.IListToParam(parms));
         }
 
         public virtual IDataReader ExecProcedureReader(string procedureName, IList<IDbDataParameter> parms)
         {
-            return Helper.ExecuteReader(CommandType.StoredProcedure, procedureName, Helper.IListToParam(parms));
+            if(Tran!=null)
+                return Helper.ExecuteReader(Tran, CommandType.StoredProcedure, procedureName, Helper.IListToParam(parms));
+            else
+                return Helper.ExecuteReader(CommandType.StoredProcedure, procedureName, Helper.IListToParam(parms));
         }
 
         #endregion
@@ -648,12 +662,18 @@ namespace Talravan.DBUtility
 
         public virtual IDataReader ExecuteReader(string sqltext, IList<IDbDataParameter> parm)
         {
-            return Helper.ExecuteReader(CommandType.Text, sqltext, Helper.IListToParam(parm));
+            if (Tran != null)
+                return Helper.ExecuteReader(Tran, CommandType.Text, sqltext, Helper.IListToParam(parm));
+            else
+                return Helper.ExecuteReader(CommandType.Text, sqltext, Helper.IListToParam(parm));
         }
 
         public virtual DataSet ExecuteDataSet(string sqltext, IList<IDbDataParameter> parm)
         {
-            return Helper.ExecuteDataSet(CommandType.Text, sqltext, Helper.IListToParam(parm));
+            if (Tran != null)
+                return Helper.ExecuteDataSet(Tran, CommandType.Text, sqltext, Helper.IListToParam(parm));
+            else
+                return Helper.ExecuteDataSet(CommandType.Text, sqltext, Helper.IListToParam(parm));
         }
 
 
@@ -724,7 +744,10 @@ namespace Talravan.DBUtility
             StringBuilder sqltext =new StringBuilder( "select top " + pagesetup + " " + (String.IsNullOrEmpty(colums) ? " * " : colums ) + "  from " + TableName + " ");
             string prewhere="";
             if(!String.IsNullOrEmpty(where))
+            {
                prewhere = " where ";
+               where = "(" + where + ")";
+            }
             
             if (!String.IsNullOrEmpty(order)) order = " order by " + order; else order = "";
 
@@ -744,7 +767,7 @@ namespace Talravan.DBUtility
 
 
             IDbDataParameter[] parm1 = ADOHelper.MHelper.IListToParam(parm);
-            IDataReader reader = Helper.ExecuteReader(ConnectionString, CommandType.Text, sqltext.ToString(), parm1);
+            IDataReader reader = Tran != null ? Helper.ExecuteReader(Tran, CommandType.Text, sqltext.ToString(), parm1) : Helper.ExecuteReader(ConnectionString, CommandType.Text, sqltext.ToString(), parm1);
 
             List<T> result = new List<T>();
 
@@ -779,7 +802,8 @@ namespace Talravan.DBUtility
 
             if (itemcount != -1)
             {
-                object oj = Helper.ExecuteScalar(ConnectionString, CommandType.Text, "select count(" + KeyColumn + ") from " + TableName + " " + prewhere + where, parm1);
+                string counttext = "select count(" + KeyColumn + ") from " + TableName + " " + prewhere + where;
+                object oj = Tran != null ? Helper.ExecuteScalar(Tran, CommandType.Text, counttext, parm1) : Helper.ExecuteScalar(ConnectionString, CommandType.Text, counttext, parm1);
                 itemcount = Convert.ToInt32(oj);
             }
 

@@ -30,7 +30,7 @@ alert('null');
     }
     else
     {
-    bwtt.innerHTML=""" + text + @""";
+    bwtt.innerHTML=""" + HttpUtility.JavaScriptStringEncode(System.Net.WebUtility.HtmlEncode(text)) + @""";
     }
 
 

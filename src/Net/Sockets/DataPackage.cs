@@ -136,8 +136,8 @@ namespace Talravan.Net.Sockets
                 {
                     tempDataSize = bytes.Length - i * toDataSize;
                 }
-                pack._Data = new byte[toDataSize];
-                pack._PackageSize = toDataSize;
+                pack._Data = new byte[tempDataSize];
+                pack._PackageSize = tempDataSize;
                 for (int j = 0; j < tempDataSize; j++)
                 {
                     if (i * toDataSize + j >= bytes.Length)

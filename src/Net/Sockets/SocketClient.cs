@@ -84,6 +84,10 @@ namespace Talravan.Net.Sockets
         public delegate void EventOnReceived(object send, SocketReceiveEventArgs e);
         public EventOnReceived OnReceived;
         private System.Collections.Hashtable _TempData = new System.Collections.Hashtable();
+        /// <summary>
+        /// 网络流中尚未接收完整的数据包
+        /// </summary>
+        private byte[] _PackageBytes = new byte[0];
         protected virtual void CallOnReceived(SocketReceiveEventArgs e)
         {
             if (OnReceived != null)
@@ -183,6 +187,17 @@ namespace Talravan.Net.Sockets
             _ID = System.Guid.NewGuid().ToString();
             Receive();
 
+        }
+        /// <summary>
+        /// 服务端的客户端：服务端挂好事件后再调用Receive()开始接收
+        /// </summary>
+        internal SocketClient(Socket socket, int PackageSize, SocketServer ParentServer)
+        {
+            this._socket = socket;
+            _PackageSize = PackageSize;
+            _Data = new byte[_PackageSize];
+            _ID = System.Guid.NewGuid().ToString();
+            this.ParentServer = ParentServer;
         }
         #endregion
         public static SocketClient CreateSocketClient(IPEndPoint ip)
@@ -286,8 +301,8 @@ namespace Talravan.Net.Sockets
                     {
                         mydata[i] = cp.socketclient._Data[i];
                     }
-                    if (DataPackage.IsPackage(mydata))
-                        ReceivedData(mydata);
+                    if (_PackageBytes.Length > 0 || DataPackage.IsPackage(mydata))
+                        ReceivedPackages(mydata);
                     else
                         CallOnReceived(new SocketReceiveEventArgs(mydata));
                     if (cp != null && cp.socketclient._socket != null)
@@ -305,6 +320,32 @@ namespace Talravan.Net.Sockets
         }
 
 
+
+        /// <summary>
+        /// 把网络流中的数据接到未完整的数据包后，逐个取出完整的数据包接收
+        /// </summary>
+        /// <param name="bytes"></param>
+        private void ReceivedPackages(byte[] bytes)
+        {
+            byte[] all = new byte[_PackageBytes.Length + bytes.Length];
+            _PackageBytes.CopyTo(all, 0);
+            bytes.CopyTo(all, _PackageBytes.Length);
+            _PackageBytes = all;
+            while (_PackageBytes.Length >= 52 && DataPackage.IsPackage(_PackageBytes) && _PackageBytes.Length >= 52 + BitConverter.ToInt32(_PackageBytes, 48))
+            {
+                byte[] package = new byte[52 + BitConverter.ToInt32(_PackageBytes, 48)];
+                byte[] rest = new byte[_PackageBytes.Length - package.Length];
+                Array.Copy(_PackageBytes, package, package.Length);
+                Array.Copy(_PackageBytes, package.Length, rest, 0, rest.Length);
+                _PackageBytes = rest;
+                ReceivedData(package);
+            }
+            if (_PackageBytes.Length >= 4 && !DataPackage.IsPackage(_PackageBytes))
+            {
+                CallOnReceived(new SocketReceiveEventArgs(_PackageBytes));
+                _PackageBytes = new byte[0];
+            }
+        }
 
         /// <summary>
         /// 接收数据
@@ -339,6 +380,7 @@ namespace Talravan.Net.Sockets
                 dms.Position = 0;
                 byte[] dbytes = new byte[dms.Length];
                 dms.Read(dbytes, 0, dbytes.Length);
+                _TempData.Remove(dp.DataGroupName);
                 CallOnReceived(new SocketReceiveEventArgs(dbytes));
             }
         }
@@ -439,10 +481,10 @@ namespace Talravan.Net.Sockets
                     {
                         _socket.Shutdown(SocketShutdown.Both);
                         System.Threading.Thread.Sleep(10);
-                        if (_socket != null)
-                        {
-                            _socket.Close();
-                        }
+                    }
+                    if (_socket != null)
+                    {
+                        _socket.Close();
                     }
                 }
                 _socket = null;

@@ -33,7 +33,7 @@ namespace Talravan.Net.Sockets
         }
         public SocketClientPool()
         {
-            _Pool = new OrderedDictionary();
+            _Pool = new OrderedDictionary(StringComparer.OrdinalIgnoreCase);
         }
         public void Add(SocketClient Client)
         {
@@ -45,7 +45,10 @@ namespace Talravan.Net.Sockets
             {
                 return;
             }
-            _Pool.Add(Client.ID,Client);
+            lock (this)
+            {
+                _Pool.Add(Client.ID,Client);
+            }
         }
         public IList<SocketClient> GetSocketClients()
         {
@@ -90,7 +93,10 @@ namespace Talravan.Net.Sockets
         }
         public void Clear()
         {
-            _Pool.Clear();
+            lock (this)
+            {
+                _Pool.Clear();
+            }
         }
 
     }

@@ -53,7 +53,6 @@ namespace Talravan.DBUtility
         public virtual System.Data.IDbConnection GetConnection(string ConnectionString)
         {
             System.Data.IDbConnection tmpconn = GetConnection();
-            this._ConnectionString = ConnectionString;
             tmpconn.ConnectionString = ConnectionString;
             return tmpconn;
         }
@@ -235,6 +234,29 @@ namespace Talravan.DBUtility
             { CallOnError(this, e); return null; }
 
         }
+        /// <summary>
+        /// 指执行SQL语句返回一个数据集合(DataSet)
+        /// </summary>
+        /// <param name="trans">事务管理</param>
+        /// <param name="cmdType">命令类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <param name="commandParameters">语句参数</param>
+        /// <returns>数据集合(DataSet)</returns>
+        public virtual System.Data.DataSet ExecuteDataSet(System.Data.IDbTransaction trans, System.Data.CommandType cmdType, string cmdText, params System.Data.IDbDataParameter[] commandParameters)
+        {
+            try
+            {
+                System.Data.IDbCommand cmd = GetCommand();
+                PrepareCommand(cmd, trans.Connection, trans, cmdType, cmdText, commandParameters);
+                System.Data.DataSet ds = new System.Data.DataSet();
+                GetDataAdapter(cmd).Fill(ds);
+                cmd.Parameters.Clear();
+                return ds;
+            }
+            catch (Exception e)
+            { CallOnError(this, e); return null; }
+        }
+
         /// <summary>
         /// 指执行SQL语句返回一个数据集合(DataSet)
         /// </summary>
@@ -488,6 +510,28 @@ namespace Talravan.DBUtility
                 connection.Close();
                 CallOnError(this, e); return null;
             }
+        }
+
+        /// <summary>
+        /// 指执行SQL语句返回一个IDataReader对象，读取数据流
+        /// </summary>
+        /// <param name="trans">事务管理</param>
+        /// <param name="cmdType">命令类型</param>
+        /// <param name="cmdText">语句</param>
+        /// <param name="commandParameters">语句参数</param>
+        /// <returns>IDataReader对象</returns>
+        public virtual System.Data.IDataReader ExecuteReader(System.Data.IDbTransaction trans, System.Data.CommandType cmdType, string cmdText, params System.Data.IDbDataParameter[] commandParameters)
+        {
+            try
+            {
+                System.Data.IDbCommand cmd = GetCommand();
+                PrepareCommand(cmd, trans.Connection, trans, cmdType, cmdText, commandParameters);
+                System.Data.IDataReader rdr = cmd.ExecuteReader();
+                cmd.Parameters.Clear();
+                return rdr;
+            }
+            catch (Exception e)
+            { CallOnError(this, e); return null; }
         }
 
         /// <summary>
