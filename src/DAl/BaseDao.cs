@@ -186,14 +186,14 @@ namespace Talravan.DBUtility
         /// </summary>
         /// <param name="info">待保存的实体对象</param>
         /// <returns></returns>
-        public virtual bool Save(T info, bool overenmty)
+        public virtual bool Save(T info, bool overempty)
         {
             object keyid = GetEntityValue(info, KeyColumn);
             if (keyid==null)
                 return Add(info);
 
             if (Exists(keyid))
-                return Update(info, overenmty);
+                return Update(info, overempty);
             else
                 return Add(info);
         }
@@ -301,10 +301,10 @@ namespace Talravan.DBUtility
         /// </summary>
         /// <returns>实体</returns>
 
-        public virtual T Get(string colums, string where, IList<IDbDataParameter> parm)
+        public virtual T Get(string columns, string where, IList<IDbDataParameter> parm)
         {
             int countitem = -1;
-            IList<T> result = Get(colums, where, "", parm, 1, 1, ref countitem);
+            IList<T> result = Get(columns, where, "", parm, 1, 1, ref countitem);
             if (result.Count > 0)
                 return result[0];
             return default(T);
@@ -315,19 +315,19 @@ namespace Talravan.DBUtility
         /// </summary>
         /// <returns>实体</returns>
 
-        public virtual T Get(string colums, IList<WhereItem> where)
+        public virtual T Get(string columns, IList<WhereItem> where)
         {
-            return Get(colums, where, "");
+            return Get(columns, where, "");
         }
 
         /// <summary>
         /// 根据条件进行数据库查询
         /// </summary>
         /// <returns>实体</returns>
-        public virtual T Get(string colums, IList<WhereItem> where, string order)
+        public virtual T Get(string columns, IList<WhereItem> where, string order)
         {
             int countitem = -1;
-            IList<T> result = Get(colums, where, order, 1, 1, ref countitem);
+            IList<T> result = Get(columns, where, order, 1, 1, ref countitem);
             if (result.Count > 0)
                 return result[0];
             return default(T);
@@ -338,15 +338,15 @@ namespace Talravan.DBUtility
         /// </summary>
         /// <returns>实体</returns>
 
-        public virtual T Get(string colums, WhereItem where)
+        public virtual T Get(string columns, WhereItem where)
         {
-            return Get(colums, where, "");
+            return Get(columns, where, "");
         }
 
-        public virtual T Get(string colums, WhereItem where, string order)
+        public virtual T Get(string columns, WhereItem where, string order)
         {
             int countitem = -1;
-            IList<T> result = Get(colums, where, order, 1, 1, ref countitem);
+            IList<T> result = Get(columns, where, order, 1, 1, ref countitem);
             if (result.Count > 0)
                 return result[0];
             return default(T);
@@ -418,9 +418,9 @@ namespace Talravan.DBUtility
         /// </summary>
         /// <param name="info">实体对象，主键字段不为null</param>
         /// <returns>true操作成功,fasle操作不成功</returns>
-        public virtual bool Update(T info,bool overenmty)
+        public virtual bool Update(T info,bool overempty)
         {
-            return Update(info, null, null, overenmty);
+            return Update(info, null, null, overempty);
         }
 
         public virtual bool Update(T info,WhereItem where, bool overempty)
@@ -595,13 +595,13 @@ namespace Talravan.DBUtility
         }
 
 
-        public virtual List<T> Get(string colums, WhereItem where, string order,int pageindex,int pagesetup, ref int countitem)
+        public virtual List<T> Get(string columns, WhereItem where, string order,int pageindex,int pagesetup, ref int countitem)
         {
             IList<WhereItem> arglist = new List<WhereItem>();
             if(where!=null)
                 arglist.Add(where);
 
-            return Get(colums,arglist, order, pageindex, pagesetup, ref countitem);
+            return Get(columns,arglist, order, pageindex, pagesetup, ref countitem);
 
         }
 
@@ -683,12 +683,12 @@ namespace Talravan.DBUtility
         /// 根据条件集合进行数据库查询
         /// </summary>
         /// <returns>IList<实体></returns>
-        public virtual List<T> Get(string colums,IList<WhereItem> where, string order,int pageindex,int pagesetup, ref int countitem)
+        public virtual List<T> Get(string columns,IList<WhereItem> where, string order,int pageindex,int pagesetup, ref int countitem)
         {
 
-            if (where == null) return Get(colums, "", order, null, pageindex, pagesetup, ref countitem);
+            if (where == null) return Get(columns, "", order, null, pageindex, pagesetup, ref countitem);
 
-            if (where.Count < 1) return Get(colums,"", order, null, pageindex, pagesetup, ref countitem);
+            if (where.Count < 1) return Get(columns,"", order, null, pageindex, pagesetup, ref countitem);
 
             StringBuilder whereText = new StringBuilder();
             IList<IDbDataParameter> parmwhere = new List<IDbDataParameter>();
@@ -712,7 +712,7 @@ namespace Talravan.DBUtility
                 if (i + 1 < where.Count) whereText.Append(where[i].Join);
             }
 
-            return Get(colums, whereText.ToString(), order, parmwhere, pageindex, pagesetup, ref countitem);
+            return Get(columns, whereText.ToString(), order, parmwhere, pageindex, pagesetup, ref countitem);
 
         }
 
@@ -739,9 +739,9 @@ namespace Talravan.DBUtility
         /// 根据条件语句进行分页查询
         /// </summary>
         /// <returns>IList<实体></returns>
-        public virtual List<T> Get(string colums,string where, string order,  IList<IDbDataParameter> parm, int pageindex, int pagesetup, ref int itemcount)
+        public virtual List<T> Get(string columns,string where, string order,  IList<IDbDataParameter> parm, int pageindex, int pagesetup, ref int itemcount)
         {
-            StringBuilder sqltext =new StringBuilder( "select top " + pagesetup + " " + (String.IsNullOrEmpty(colums) ? " * " : colums ) + "  from " + TableName + " ");
+            StringBuilder sqltext =new StringBuilder( "select top " + pagesetup + " " + (String.IsNullOrEmpty(columns) ? " * " : columns ) + "  from " + TableName + " ");
             string prewhere="";
             if(!String.IsNullOrEmpty(where))
             {
@@ -779,9 +779,9 @@ namespace Talravan.DBUtility
                 T entity = GetEntity();
 
                 IList<PropertyInfo> items = new List<PropertyInfo>();
-                if(!String.IsNullOrEmpty(colums))
+                if(!String.IsNullOrEmpty(columns))
                 {
-                    items = GetEntityItems(colums);
+                    items = GetEntityItems(columns);
                 }else
                 {
                     items = GetEntityItems();
@@ -803,8 +803,8 @@ namespace Talravan.DBUtility
             if (itemcount != -1)
             {
                 string counttext = "select count(" + KeyColumn + ") from " + TableName + " " + prewhere + where;
-                object oj = Tran != null ? Helper.ExecuteScalar(Tran, CommandType.Text, counttext, parm1) : Helper.ExecuteScalar(ConnectionString, CommandType.Text, counttext, parm1);
-                itemcount = Convert.ToInt32(oj);
+                object count = Tran != null ? Helper.ExecuteScalar(Tran, CommandType.Text, counttext, parm1) : Helper.ExecuteScalar(ConnectionString, CommandType.Text, counttext, parm1);
+                itemcount = Convert.ToInt32(count);
             }
 
             return result;

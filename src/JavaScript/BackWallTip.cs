@@ -37,10 +37,10 @@ alert('null');
 ");
             return strjs.ToString().Replace("\r\n", "");
         }
-        public string Show(string test)
+        public string Show(string text)
         {
             return Show() +
-                   SetText(test);
+                   SetText(text);
         }
 
         public string Show()

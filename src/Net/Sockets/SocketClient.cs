@@ -280,12 +280,12 @@ namespace Talravan.Net.Sockets
                     DateTime start = cp.BenginTime;
                     if (LimitReceiveSpeed != -1)
                     {
-                        double needMilliSecond = bytesRead / (LimitReceiveSpeed * 1024.0);
+                        double needSeconds = bytesRead / (LimitReceiveSpeed * 1024.0);
 
-                        double alreadyMilliSecond = DateTime.Now.Subtract(start).TotalSeconds;
-                        if (alreadyMilliSecond < 1000)
+                        double alreadySeconds = DateTime.Now.Subtract(start).TotalSeconds;
+                        if (alreadySeconds < 1000)
                         {
-                            int needsleep = (int)(needMilliSecond * 1000 - alreadyMilliSecond * 1000);
+                            int needsleep = (int)(needSeconds * 1000 - alreadySeconds * 1000);
 
                             if (needsleep > 0)
                             {
