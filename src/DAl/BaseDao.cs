@@ -362,7 +362,6 @@ namespace Talravan.DBUtility
             if (keyid == null) return false;
             IList<T> result = null;
 
-            IList<WhereItem> where = new List<WhereItem>();
             WhereItem item = new WhereItem();
             item.Column = KeyColumn;
             item.Value = keyid;
@@ -438,7 +437,7 @@ namespace Talravan.DBUtility
 
             IList<IDbDataParameter> parmwhere = new List<IDbDataParameter>();
             string whereText = GetWhereItemList(ref where, ref parmwhere);
-            return Update(info, whereText.ToString(), parmwhere, overempty);
+            return Update(info, whereText, parmwhere, overempty);
         }
 
 

@@ -546,8 +546,7 @@ namespace Talravan.DBUtility
                     parameter.Value = System.DBNull.Value;
                 else if (parameter.DbType == DbType.DateTime)
                 {
-                    DateTime? tmp = Convert.ToDateTime(parameter.Value);
-                    if (tmp.Equals(default(DateTime)))
+                    if (Convert.ToDateTime(parameter.Value) == default(DateTime))
                         parameter.Value = System.DBNull.Value;
                 }
                 else if (string.IsNullOrEmpty(parameter.Value.ToString()))

@@ -36,7 +36,7 @@ namespace Talravan.DBUtility
             if (pagesetup < 1) pagesetup = 15;
             int pageLowerBound = (pageindex - 1) * pagesetup ;
 
-            PrepareCommand(cmd, null, (IDbTransaction)null, cmdType, cmdText, commandParameters);
+            PrepareCommand(cmd, null, null, cmdType, cmdText, commandParameters);
             SqlDataAdapter da = (SqlDataAdapter)GetDataAdapter(cmd);
             DataSet ds = new DataSet();
             da.Fill(ds, pageLowerBound, pagesetup, "data");

@@ -43,7 +43,7 @@ namespace Talravan.Security
                 {
                     _key = System.Text.Encoding.ASCII.GetBytes("CHANGEME");
                 }
-                return System.Text.Encoding.ASCII.GetString(_key); ;
+                return System.Text.Encoding.ASCII.GetString(_key);
             }
             set
             {

@@ -173,7 +173,7 @@ namespace Talravan.Net.Sockets
         public SocketClient(Socket socket)
         {
             this._socket = socket;
-            _PackageSize = 1024*1;
+            _PackageSize = 1024;
             _Data = new byte[_PackageSize];
             _ID = System.Guid.NewGuid().ToString();
             Receive();
@@ -210,8 +210,7 @@ namespace Talravan.Net.Sockets
             sock.Connect(ip);
             if (sock.Connected)
             {
-                SocketClient Client = new SocketClient(sock, PackageSize);
-                return Client;
+                return new SocketClient(sock, PackageSize);
             }
             else
             {
@@ -221,16 +220,15 @@ namespace Talravan.Net.Sockets
 
         public static byte[] GetKeepAliveData()
         {
-            uint dummy = 0;
-            byte[] inOptionValues = new byte[System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 3];
+            byte[] inOptionValues = new byte[sizeof(uint) * 3];
             //是否启用Keep-Alive
             BitConverter.GetBytes((uint)1).CopyTo(inOptionValues, 0);
 
             //多长时间开始第一次探测 
-            BitConverter.GetBytes((uint)5000).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy));
+            BitConverter.GetBytes((uint)5000).CopyTo(inOptionValues, sizeof(uint));
 
             //探测时间间隔 
-            BitConverter.GetBytes((uint)1000).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 2);
+            BitConverter.GetBytes((uint)1000).CopyTo(inOptionValues, sizeof(uint) * 2);
             return inOptionValues;
         }
         /// <summary>
@@ -293,8 +291,6 @@ namespace Talravan.Net.Sockets
                             }
                         }
                     }
-
-                    int PackageSize = this.PackageSize;
 
                     byte[] mydata = new byte[bytesRead];
                     for (int i = 0; i < bytesRead; i++)

@@ -70,7 +70,7 @@ namespace Talravan.Net.Sockets
                         }
                         else
                         {
-                            clients.Add(((SocketClient)_Pool[i]));
+                            clients.Add((SocketClient)_Pool[i]);
                         }
                     }
                 }
