@@ -765,8 +765,7 @@ namespace Talravan.DBUtility
             sqltext.Append(order);
 
 
-            IDbDataParameter[] parm1 = ADOHelper.MHelper.IListToParam(parm);
-            IDataReader reader = Tran != null ? Helper.ExecuteReader(Tran, CommandType.Text, sqltext.ToString(), parm1) : Helper.ExecuteReader(ConnectionString, CommandType.Text, sqltext.ToString(), parm1);
+            IDataReader reader = ExecuteReader(sqltext.ToString(), parm);
 
             List<T> result = new List<T>();
 
@@ -802,7 +801,7 @@ namespace Talravan.DBUtility
             if (itemcount != -1)
             {
                 string counttext = "select count(" + KeyColumn + ") from " + TableName + " " + prewhere + where;
-                object count = Tran != null ? Helper.ExecuteScalar(Tran, CommandType.Text, counttext, parm1) : Helper.ExecuteScalar(ConnectionString, CommandType.Text, counttext, parm1);
+                object count = ExecuteScalar(counttext, parm);
                 itemcount = Convert.ToInt32(count);
             }
 
